@@ -43,12 +43,25 @@ namespace elvirio
         public async Task Play(Uri url)
         {
             this.url = url;
+            // The new media has not finished, and its metadata is not known yet.
+            isFinished = false;
+            meta = null;
             
             if (mediaPlayer != null)
             {
                 var preMediaPlayer = mediaPlayer;
+                // The old player's events must no longer reach this wrapper.
+                preMediaPlayer.UpdateBufferingProgressEvent -= UpdateBufferingProgress;
+                preMediaPlayer.ChangeStateEvent -= ChangeState;
+                preMediaPlayer.StopNotEnoughBufferEvent -= StopNotEnoughBuffer;
+                preMediaPlayer.WillPlaybackAudioDataEvent -= WillPlaybackAudioData;
+                preMediaPlayer.UpdateMetaDataEvent -= UpdateMetaData;
+                preMediaPlayer.UpdatePositionEvent -= UpdatePosition;
+                preMediaPlayer.FinishPlayingEvent -= FinishPlaying;
+                preMediaPlayer.UpdateTrackCountChangedEvent -= UpdateTrackCountChanged;
+                preMediaPlayer.UpdateSegmentListEvent -= UpdateSegmentList;
                 // A playing player is stopped first. The recursive call then finds no player and
-                // builds the new one.
+                // builds the new one. A paused player is stopped too.
                 if (preMediaPlayer.IsPlaying)
                 {
                     await preMediaPlayer.StopAsync();
@@ -58,6 +71,7 @@ namespace elvirio
                 }
                 else
                 {
+                    await preMediaPlayer.StopAsync();
                     mediaPlayer = null;
                 }
             }

@@ -281,6 +281,8 @@ namespace elvirio
             else
             {
                 await InitCaldevikPlayer();
+                // With no URL, or one that fails to prepare, nothing plays.
+                IsPlaying = caldevikPlayer.IsPlaying;
             }
             StartControllerAutoHideTimer();
         }
@@ -301,8 +303,11 @@ namespace elvirio
                 if (caldevikPlayer != null)
                 {
                     Uri url;
-                    Uri.TryCreate(Properties.Settings.Default.Url, UriKind.Absolute, out url);
-                    await caldevikPlayer.Play(url);
+                    // A URL that is not absolute is not played.
+                    if (Uri.TryCreate(Properties.Settings.Default.Url, UriKind.Absolute, out url))
+                    {
+                        await caldevikPlayer.Play(url);
+                    }
                 }
             }
             if (setting.IsOk)
@@ -324,6 +329,7 @@ namespace elvirio
             if (caldevikPlayer == null)
             {
                 _isTimeSliderDragging = false;
+                StartControllerAutoHideTimer();
                 return;
             }
             // The slider is in seconds and the player seeks in milliseconds, so 90.5 becomes
@@ -404,12 +410,15 @@ namespace elvirio
             };
 
             var urlStr = Properties.Settings.Default.Url;
-            // With no saved URL, the player is created but nothing is played.
+            // With no saved URL, or one that is not absolute, the player is created but nothing is
+            // played.
             if (!(urlStr == null || urlStr == ""))
             {
                 Uri url;
-                Uri.TryCreate(urlStr, UriKind.Absolute, out url);
-                await caldevikPlayer.Play(url);
+                if (Uri.TryCreate(urlStr, UriKind.Absolute, out url))
+                {
+                    await caldevikPlayer.Play(url);
+                }
             }
         }
         
@@ -478,12 +487,8 @@ namespace elvirio
             timer.Elapsed += (object s, ElapsedEventArgs e) => {
                 ShowControl(false);
                 ShowLogo(false);
-                // ShowControl(false) has already stopped and cleared the timer through the
-                // dispatcher, so the field is normally null here.
-                if (timer != null)
-                {
-                    timer.Stop();
-                }
+                // The timer that fired is stopped, not a newer one that the field may hold now.
+                ((System.Timers.Timer)s).Stop();
             };
             timer.Start();
         }

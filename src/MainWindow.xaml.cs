@@ -80,10 +80,13 @@ namespace elvirio
         private Drawing.Rectangle GetWindowRectangle()
         {
             // When the window is maximized, Left and Top do not give its on-screen position, so
-            // the working area of its screen is used.
+            // the working area of its screen is used, turned from pixels into DIPs.
             if (WindowState == WindowState.Maximized)
             {
-                return Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea;
+                var area = Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea;
+                var fromDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+                return new Drawing.Rectangle((int)(area.Left * fromDevice.M11), (int)(area.Top * fromDevice.M22),
+                    (int)(area.Width * fromDevice.M11), (int)(area.Height * fromDevice.M22));
             }
             else
             {
