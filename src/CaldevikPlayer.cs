@@ -13,8 +13,8 @@ namespace elvirio
     /// </summary>
     class CaldevikPlayer
     {
-        public delegate void OnDebugMassageDelegate(string message);
-        public OnDebugMassageDelegate OnDebugMessage;
+        public delegate void OnDebugMessageDelegate(string message);
+        public OnDebugMessageDelegate OnDebugMessage;
         
         public delegate void OnUpdatePositionDelegate(long time);
         public OnUpdatePositionDelegate OnUpdatePosition;
