@@ -60,20 +60,10 @@ namespace elvirio
                 preMediaPlayer.FinishPlayingEvent -= FinishPlaying;
                 preMediaPlayer.UpdateTrackCountChangedEvent -= UpdateTrackCountChanged;
                 preMediaPlayer.UpdateSegmentListEvent -= UpdateSegmentList;
-                // A playing player is stopped first. The recursive call then finds no player and
-                // builds the new one. A paused player is stopped too.
-                if (preMediaPlayer.IsPlaying)
-                {
-                    await preMediaPlayer.StopAsync();
-                    mediaPlayer = null;
-                    await Play(url);
-                    return;
-                }
-                else
-                {
-                    await preMediaPlayer.StopAsync();
-                    mediaPlayer = null;
-                }
+                // The old player is stopped, whether it is playing, paused or finished, and the new
+                // one is built below.
+                await preMediaPlayer.StopAsync();
+                mediaPlayer = null;
             }
             
             var option = CreateOption();
